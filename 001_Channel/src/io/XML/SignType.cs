@@ -1,0 +1,13 @@
+namespace P2Pc.io
+{
+	using System.Xml.Serialization;
+	
+	
+	/// <remarks/>
+	[System.Xml.Serialization.XmlTypeAttribute(Namespace="http://www.ibr.cs.welvevan.de/chat-message")]
+	public enum SignType {
+		
+		/// <remarks/>
+		MD5,
+	}
+}
