@@ -30,6 +30,12 @@ namespace P2Pc.util
 			}
 		}
 		
+		public const int NOTICE       = (int)ELevels.INFO;
+		public const int NON_CRITICAL = (int)ELevels.WARNING;
+		public const int VERBOSE      = (int)ELevels.DEBUG;
+		public const int FINE         = (int)ELevels.VERBOSE;
+		public const int SUPERFINE    = (int)ELevels.INSANE;
+
 		private static int FLevel = (int)ELevels.ERROR;
 		public static int PLevel{
 			get{ return FLevel; }

@@ -459,9 +459,9 @@ namespace P2Pc
 			if (e.affectedUser != null)
 				lstrNick = e.affectedUser.PNick;
 			Console.Write("(" + ((CChannel)sender).PName + ":" + lstrNick + ") ");
-			if (e.type == ChannelEventType.cetMESSAGE)
+			if (e.type == ChannelEventType.Message)
 				Console.WriteLine(e.text);
-			else if (e.type == ChannelEventType.cetTOPIC)
+			else if (e.type == ChannelEventType.TopicSet)
 				Console.WriteLine("Set topic to: " + e.text);
 			else
 				Console.WriteLine(e.type);

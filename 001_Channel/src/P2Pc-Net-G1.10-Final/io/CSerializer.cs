@@ -121,7 +121,7 @@ namespace P2Pc.io {
                String lCertSR = lCert.ReadToEnd();
 
             // lookup part
-               if( lCertSR.StartsWith("------")) {
+               if( lCertSR.StartsWith("-----")) {
                   Match lMatch = Regex.Match(lCertSR, "-*BEGIN CERTIFICATE-*\n(.*)\n-*END CERTIFICATE-*", RegexOptions.Singleline);
                   lCertSR = lMatch.Groups[1].ToString();
                }
