@@ -142,14 +142,14 @@ namespace P2Pc.net
 			if( FName == "" ){
 				return;
 			}
-			if(!FbClosed){
+			if(FbClosed){
 				if(!FUsers.Contains(user))
 					FUsers.Add(user);
 				chatmessage channelcm = buildChannelCM();
 				CConMan.floodCM(channelcm, null);
 				onChannelEvent(ChannelEventType.UserJoined, user, "");
-			}else{ //this is a closed channel
 				// wait for the user to request key. this in turn will activate the user.
+			}else{ //this is an open channel: everybody may enter
 			}
 		}
 		

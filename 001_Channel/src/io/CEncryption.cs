@@ -125,7 +125,7 @@ namespace P2Pc.io
 			RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider();
 			int i=0, ll=0;
 			byte[] temp;
-			byte[] encData = new byte[((msg.Length/117)+1)*128];
+			byte[] encData = new byte[((msg.Length+116)/117)*128];
 			while (msg.Length > i*117)
 			{
 				ll = Math.Min(msg.Length-(i*117),117);

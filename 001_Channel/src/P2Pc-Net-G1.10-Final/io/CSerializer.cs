@@ -199,6 +199,7 @@ namespace P2Pc.io {
          IUser lReturnUser = null;
          X509Certificate lCertToUse = null;
          chatmessage[] lAdditionals = null;
+         chatmessage[] lReleased = null;
          ArrayList lMsgList = new ArrayList();
 
          if( ( lCM.Item is ASignedMessage)
@@ -214,10 +215,14 @@ namespace P2Pc.io {
             else if( lCM.Item is AUnicastMessage)
                lPossNick = ((AUnicastMessage)lCM.Item).sender;
 
-            if(( lCM.Item is CertificateMessage) && ((lPossUser = buildCert( lCM)).PNick == lPossNick)) {
-               lCertToUse = lPossUser.PCert;
-               lReturnUser = lPossUser;
-               Logger.Log( "CMDeSerializer", Logger.FINE, "CertCM is self signed, adding", lCM);
+            if( lCM.Item is CertificateMessage) {
+               // the cert's owner is vouched for by the CA: dispatch the messages waiting for it
+               lReleased = checkWaiting( lPossUser = buildCert( lCM));
+               if( lPossUser.PNick == lPossNick) {
+                  lCertToUse = lPossUser.PCert;
+                  lReturnUser = lPossUser;
+                  Logger.Log( "CMDeSerializer", Logger.FINE, "CertCM is self signed, adding", lCM);
+               }
             }
 
             if(( null == lPossNick) || lPossNick.Equals( "")) {
@@ -247,7 +252,7 @@ namespace P2Pc.io {
                         try {
                            CConMan.sendGetCertificateMsg( lReturnUser);
                            FQMessagesWaiting4Cert.Add( new WaitingQueueMsg( lCM, pTheMsg));
-                           return null; //msg gets added when coming back from server.
+                           return lReleased; //msg gets added when coming back from server.
                         } catch( Exception e) {
                            Logger.Log( "CMDeSerializer", Logger.FINE, "sendGCM failed, accepting anyway..", e);
                            lAdditionals = returnWaiting( lReturnUser);
@@ -268,7 +273,7 @@ namespace P2Pc.io {
          }
 
          if( lCM.Item is CertificateMessage)
-            lAdditionals = checkWaiting( lReturnUser);
+            lAdditionals = lReleased;
          lMsgList.Add( lCM);
          if( lAdditionals != null && lAdditionals.Length > 0)
             lMsgList.AddRange( lAdditionals);

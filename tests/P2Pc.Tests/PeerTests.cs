@@ -1,0 +1,107 @@
+using System;
+using System.Threading;
+using Xunit;
+
+namespace P2Pc.Tests
+{
+	/// <summary>the jobs of P2Pc-Node that rest on certificates and keys</summary>
+	public class PeerTests
+	{
+		[Fact]
+		public void ClosedChannelAcceptKeyAndEncryptedTalk()
+		{
+			using (Node a = new Node("alice@mail.example"))
+			using (Node b = new Node("bob@mail.example")) {
+				a.Link(b);
+				a.Say("cclosed secret");
+				Thread.Sleep(500);
+				b.Say("msgto secret let me in");
+				b.Expect("Could not send msg to channel");
+				b.Expect("without being member");
+				b.Say("join secret");
+				a.Expect("(secret:bob@mail.example) UserWantsToJoin");
+				a.Say("acc secret bob@mail.example");
+				a.Expect("(secret:bob@mail.example) UserJoined");
+				b.Expect("(secret:bob@mail.example) UserJoined");
+				Thread.Sleep(1500);
+				a.Say("msgto secret hello member");
+				b.Expect("(secret:alice@mail.example) hello member");
+				b.Say("msgto secret hello owner");
+				a.Expect("(secret:bob@mail.example) hello owner");
+			}
+		}
+
+		[Fact]
+		public void ClosedChannelTextIsEncryptedOnTheWire()
+		{
+			using (Node a = new Node("alice@mail.example"))
+			using (Node relay = new Node(null, 5))
+			using (Node b = new Node("bob@mail.example")) {
+				a.Link(relay);
+				b.Link(relay);
+				b.ExpectStat("alice@mail.example,crt=", 25);
+				a.Say("cclosed hidden");
+				Thread.Sleep(500);
+				b.Say("join hidden");
+				a.Expect("(hidden:bob@mail.example) UserWantsToJoin");
+				a.Say("acc hidden bob@mail.example");
+				b.Expect("(hidden:bob@mail.example) UserJoined");
+				Thread.Sleep(2000);
+				a.Say("msgto hidden clear words");
+				b.Expect("(hidden:alice@mail.example) clear words");
+				relay.Expect("<text iv=");
+				Assert.DoesNotContain("clear words", relay.Output);
+			}
+		}
+
+		[Fact]
+		public void CertSendsLocalCertificate()
+		{
+			using (Node a = new Node("alice@mail.example"))
+			using (Node b = new Node("bob@mail.example")) {
+				a.Link(b);
+				b.ExpectStat("User{alice@mail.example,crt=False", 25);
+				a.Say("cert bob@mail.example");
+				b.ExpectStat("User{alice@mail.example,crt=True", 5);
+			}
+		}
+
+		[Fact]
+		public void RelayOverThirdNodeDeliversHeldFirstMessage()
+		{
+			using (Node a = new Node("alice@mail.example"))
+			using (Node b = new Node("bob@mail.example"))
+			using (Node c = new Node("carol@mail.example")) {
+				a.Link(b);
+				c.Link(b);
+				c.ExpectStat("User{alice@mail.example,crt=False,127.0.0.1:" + b.Port + ",hps=2}", 30);
+				a.Say("cert bob@mail.example");
+				b.ExpectStat("User{alice@mail.example,crt=True", 5);
+				// c holds the message until b answers with alice's certificate
+				a.Say("msg first words");
+				c.Expect("(:alice@mail.example) first words");
+				a.Say("create over");
+				Thread.Sleep(1000);
+				c.Say("join over");
+				a.Expect("(over:carol@mail.example) UserJoined");
+				a.Say("msgto over hello carol");
+				c.Expect("(over:alice@mail.example) hello carol");
+				c.Say("msgto over hello alice");
+				a.Expect("(over:carol@mail.example) hello alice");
+				a.ExpectStat("User{carol@mail.example,crt=True,127.0.0.1:" + b.Port + ",hps=2}", 5);
+			}
+		}
+
+		[Fact]
+		public void AnonMessageEndsOnEveryNode()
+		{
+			using (Node a = new Node("alice@mail.example"))
+			using (Node b = new Node("bob@mail.example")) {
+				a.Link(b);
+				a.Say("anon psst");
+				a.Expect("(:anon) psst");
+				b.Expect("(:anon) psst");
+			}
+		}
+	}
+}
