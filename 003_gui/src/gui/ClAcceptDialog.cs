@@ -56,7 +56,7 @@ namespace P2Pc.gui
 					Array.Sort( strPeerList );
 					
 					// set the peerlist accordingly
-					acccombo.PopdownStrings 		= strPeerList;
+					ClComboStrings.Set( acccombo, strPeerList );
 					
 				}
 				else this.accept_cancel( null, null );

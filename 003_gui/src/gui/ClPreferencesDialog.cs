@@ -101,7 +101,7 @@ namespace P2Pc.gui
 		/// method for GUI: allow for more information about a node
 		/// brings up a small dialog with some additional information about the node
 		/// </summary>
-		public void peertreeviewrow_activated( object sender, EventArgs e )
+		public void peertreeviewrow_activated( object sender, RowActivatedArgs e )
 		{
 			TreeModel oTModel;
 			TreeIter oTI;

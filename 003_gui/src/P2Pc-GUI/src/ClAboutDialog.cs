@@ -1,11 +1,10 @@
 namespace P2Pc.gui {
 	using System;
-	using P2Pc.dataformat;
-	using P2Pc.crypto;
 	using Gtk; 
 	using Gdk; 
 	using GLib;
 	using Glade;
+	using Window = Gtk.Window;
 	
 	public class ClAboutDialog
 	{

@@ -2,8 +2,8 @@ namespace P2Pc.gui {
 	using System;
 	using System.Threading;
 	using P2Pc.net;
-	using P2Pc.dataformat;
 	using Gtk;
+	using Object = System.Object;
 	
 	/// <summary>
 	/// Chat view of a channel: message output and member list.
@@ -99,10 +99,10 @@ namespace P2Pc.gui {
 		
 			String strMsg;
 			switch (e.type) {
-				case ChannelEventType.MessageChange:
+				case ChannelEventType.Message:
 					strMsg = e.text;
 					break;
-				case ChannelEventType.UserAccept:
+				case ChannelEventType.UserWantsToJoin:
 					strMsg = "[User wants to join this channel.]";
 					break;
 				case ChannelEventType.UserJoined:

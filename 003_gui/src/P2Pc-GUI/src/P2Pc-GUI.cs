@@ -14,10 +14,9 @@ namespace P2Pc
 	using P2Pc.gui;
     using P2Pc.net;
     using P2Pc.util;
-    using P2Pc.logic;
-    using P2Pc.dataformat;
-    using P2Pc.dataformat.userEvent;
-    using P2Pc.crypto;
+	using Window = Gtk.Window;
+	using Image = Gtk.Image;
+	using Object = System.Object;
 
 	/// <summary>
 	/// Main class of P2Pc-GUI
@@ -201,16 +200,16 @@ namespace P2Pc
 			
 			switch (e.changedNetInfo) {
 				// update of the channel combo
-				case NetInfoEventType.ChannelChanged:
+				case NetInfoEventType.channel:
 					Console.WriteLine ("Channel change Event!" + (IChannel) sender);
                     if (sender != null) update_channelcombo((IChannel)sender);
 					break;
 
-				case NetInfoEventType.LocalNickChanged:
+				case NetInfoEventType.user:
 					break;
-				case NetInfoEventType.LocalPortChanged:
+				case NetInfoEventType.node:
 					break;
-				case NetInfoEventType.SeedNodesChanged:
+				case NetInfoEventType.generic:
 					break;
 				
 				default:
@@ -712,7 +711,7 @@ namespace P2Pc
 				}
 				// sort channelnames for binary search:
 				Array.Sort(mChanCombolist);
-				combo1.PopdownStrings = mChanCombolist;
+				ClComboStrings.Set(combo1, mChanCombolist);
 				if (oChan != null) combo_entry1.Text = oChan.PName;
 				main_window.ShowAll();
 			}
