@@ -58,6 +58,8 @@ namespace P2Pc.gui {
 			mHBox = new HBox();
 			mHBox.PackStart(mSWTextView, true, true, 0);
 			mHBox.PackStart(mSWTreeView, true, true, 0);
+			// a notebook switches only to visible pages
+			mHBox.ShowAll();
 			#endregion
 			
 			moChannel.EvChannelEvent += 

@@ -444,6 +444,7 @@ namespace P2Pc
 				try {
 					oChan = CConMan.createChannel (strChanName, bIsClosed);
 					oChan.join();
+					if (strTopic != null && strTopic != "") oChan.PTopic = strTopic;
 					ClGuiChannel oGChan = new ClGuiChannel(oChan, main_window);
 					mhtOpenChannels.Add (strChanName, oGChan);
 					
@@ -672,7 +673,8 @@ namespace P2Pc
 			write_status ("Connecting peers ...");
 			try {
                 if (File.Exists(mstrPeersFile))
-				    CConMan.LoadKnownNodes(new FileStream(mstrPeersFile, FileMode.Open));
+                    using (FileStream fs = new FileStream(mstrPeersFile, FileMode.Open))
+				        CConMan.LoadKnownNodes(fs);
                 else 
                     throw new System.Exception();
 			} catch (Exception) {
@@ -745,8 +747,8 @@ namespace P2Pc
 		/// <param name="args"></param>
 		private void page_change (Object source, SwitchPageArgs args)
 		{
-			// get channel name:
-			String label = notebook1.GetTabLabelText (notebook1.GetNthPage (notebook1.CurrentPage));
+			// get channel name (CurrentPage is still the page left):
+			String label = notebook1.GetTabLabelText (notebook1.GetNthPage ((int) args.PageNum));
 			
 			moActualChannel = (ClGuiChannel) mhtOpenChannels[label];
 			
@@ -784,7 +786,7 @@ namespace P2Pc
 		/// <summary>
 		/// allows EventHandler to use GUI, true while in Enter function
 		/// </summary>
-		public static bool mbGdkLockThread = false;
+		[ThreadStatic] public static bool mbGdkLockThread = false;
 	}//Klasse P2Pc_GUI
 	
 	
