@@ -29,6 +29,7 @@ namespace P2Pc.GUI.Tests
 				Thread.CurrentThread.Name = P2Pc_GUI.mstrMainThreadName;
 				Gdk.Threads.Init();
 				Application.Init();
+				Gdk.Threads.Enter();
 				Gui = new P2Pc_GUI();
 				GLib.Timeout.Add(100, GuiTests.AnswerDialogs);
 				ready.Set();

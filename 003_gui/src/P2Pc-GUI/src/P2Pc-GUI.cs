@@ -122,10 +122,13 @@ namespace P2Pc
 				// start normally without pass, create GUI Object
 				Gdk.Threads.Init();
 				Application.Init();
+				// the main thread holds the Gdk lock but while the main loop waits
+				Gdk.Threads.Enter();
 				
 				new P2Pc_GUI();
 				
 				Application.Run();
+				Gdk.Threads.Leave();
 
 			}
 		}//Main-Methode
