@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using Gtk;
@@ -221,22 +220,11 @@ namespace P2Pc.GUI.Tests
 			return F.Peer;
 		}
 
-		static string Run(string args)
-		{
-			ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "P2Pc-GUI.exe") + "\" " + args);
-			psi.UseShellExecute = false;
-			psi.RedirectStandardOutput = true;
-			Process p = Process.Start(psi);
-			string o = p.StandardOutput.ReadToEnd();
-			p.WaitForExit();
-			return o;
-		}
-
 		[Fact]
 		public void StartPrintsVersionUsageAndShowsDefaultTab()
 		{
-			Assert.Contains("P2Pc-GUI v0.1", Run("--version"));
-			Assert.Contains("Usage: mono P2Pc-GUI.exe", Run("-x"));
+			Assert.Contains("P2Pc-GUI v0.1", Node.Run("P2Pc-GUI.exe", "--version"));
+			Assert.Contains("Usage: mono P2Pc-GUI.exe", Node.Run("P2Pc-GUI.exe", "-x"));
 			Assert.Equal("Default", OnGui(() => Tabs.GetTabLabelText(Tabs.GetNthPage(0))));
 		}
 

@@ -85,6 +85,18 @@ namespace P2Pc.Tests
 
 		public string Output { get { lock (FOut) return FOut.ToString(); } }
 
+		/// <summary>runs a program of the build to its end; returns its output</summary>
+		public static string Run(string exe, string args)
+		{
+			ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, exe) + "\" " + args);
+			psi.UseShellExecute = false;
+			psi.RedirectStandardOutput = true;
+			Process p = Process.Start(psi);
+			string o = p.StandardOutput.ReadToEnd();
+			p.WaitForExit();
+			return o;
+		}
+
 		public void Say(string cmd)
 		{
 			FProc.StandardInput.WriteLine(cmd);

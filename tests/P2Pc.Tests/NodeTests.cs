@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using Xunit;
@@ -9,23 +8,12 @@ namespace P2Pc.Tests
 	/// <summary>the jobs of P2Pc-Node between two nodes on loopback</summary>
 	public class NodeTests
 	{
-		static string Run(string args)
-		{
-			ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "P2Pc-Node.exe") + "\" " + args);
-			psi.UseShellExecute = false;
-			psi.RedirectStandardOutput = true;
-			Process p = Process.Start(psi);
-			string o = p.StandardOutput.ReadToEnd();
-			p.WaitForExit();
-			return o;
-		}
-
 		[Fact]
 		public void StartPrintsHelpVersionAndListens()
 		{
-			Assert.Contains("Usage: mono P2Pc-Node.exe", Run("-h"));
-			Assert.Contains("Usage: mono P2Pc-Node.exe", Run("--help"));
-			Assert.Contains("P2Pc-Node v0.2", Run("-V"));
+			Assert.Contains("Usage: mono P2Pc-Node.exe", Node.Run("P2Pc-Node.exe", "-h"));
+			Assert.Contains("Usage: mono P2Pc-Node.exe", Node.Run("P2Pc-Node.exe", "--help"));
+			Assert.Contains("P2Pc-Node v0.2", Node.Run("P2Pc-Node.exe", "-V"));
 			using (Node a = new Node(null))
 				Assert.Contains("Listening on port " + a.Port, a.Output);
 		}
