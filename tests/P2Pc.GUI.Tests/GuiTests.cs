@@ -284,23 +284,38 @@ namespace P2Pc.GUI.Tests
 		}
 
 		[Fact]
-		public void PeersFileSetReadConnectAndSavedOnQuit()
+		public void PeersFileSetReadConnectDisconnectAndSavedOnQuit()
 		{
-			File.WriteAllText("seeds.xml", "<peers-info xmlns=\"http://www.peers.example/peers-info\"><peer><Address>127.0.0.1:1999</Address><Metric>5</Metric></peer></peers-info>");
-			Menu("show_preferences");
-			Type("preferences_dialog", "peerfile_entry", "seeds.xml");
-			Click("preferences_dialog", "set_peerfile_button");
-			Click("preferences_dialog", "read_peers_button");
-			Assert.True(CConMan.PKnownNodes.Contains("127.0.0.1:1999"));
-			Click("preferences_dialog", "close_preferences_button");
+			Linked();
+			using (Node other = new Node(null)) {
+				string name = "127.0.0.1:" + other.Port;
+				File.WriteAllText("seeds.xml", "<peers-info xmlns=\"http://www.peers.example/peers-info\"><peer><Address>" + name + "</Address><Metric>5</Metric></peer></peers-info>");
+				Menu("disconnect_peers");
+				Thread.Sleep(1500);
+				foreach (CNode n in CConMan.PKnownNodes.Values)
+					Assert.False(n.PbLinked && !n.FbLocal);
+				Menu("show_preferences");
+				Type("preferences_dialog", "peerfile_entry", "seeds.xml");
+				Click("preferences_dialog", "set_peerfile_button");
+				Click("preferences_dialog", "read_peers_button");
+				Assert.True(CConMan.PKnownNodes.Contains(name));
+				other.Expect("Got connection");
+				Click("preferences_dialog", "close_preferences_button");
 
-			CConMan.remNode((INode)CConMan.PKnownNodes["127.0.0.1:1999"]);
-			Menu("connect_peers");
-			Assert.True(CConMan.PKnownNodes.Contains("127.0.0.1:1999"));
+				Menu("disconnect_peers");
+				Thread.Sleep(1500);
+				Assert.False(((CNode)CConMan.PKnownNodes[name]).PbLinked);
 
-			File.Delete("seeds.xml");
-			Menu("quit");
-			Assert.Contains("<Address>127.0.0.1:1999</Address>", File.ReadAllText("seeds.xml"));
+				CConMan.remNode((INode)CConMan.PKnownNodes[name]);
+				Menu("connect_peers");
+				other.Expect("Got connection");
+				Thread.Sleep(1000);
+				Assert.True(((CNode)CConMan.PKnownNodes[name]).PbLinked);
+
+				File.Delete("seeds.xml");
+				Menu("quit");
+				Assert.Contains("<Address>" + name + "</Address>", File.ReadAllText("seeds.xml"));
+			}
 		}
 
 		[Fact]

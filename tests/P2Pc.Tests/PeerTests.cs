@@ -1,4 +1,5 @@
 using System;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
@@ -82,13 +83,49 @@ namespace P2Pc.Tests
 				c.Expect("(:alice@mail.example) first words");
 				a.Say("create over");
 				Thread.Sleep(1000);
+				b.Say("join over");
+				a.Expect("(over:bob@mail.example) UserJoined");
 				c.Say("join over");
 				a.Expect("(over:carol@mail.example) UserJoined");
+				Thread.Sleep(1000);
+				// members on both sides of the relay: the relay's receiver list is not signed
 				a.Say("msgto over hello carol");
 				c.Expect("(over:alice@mail.example) hello carol");
+				b.Expect("(over:alice@mail.example) hello carol");
 				c.Say("msgto over hello alice");
 				a.Expect("(over:carol@mail.example) hello alice");
+				b.Expect("(over:carol@mail.example) hello alice");
+				b.Say("msgto over hello both");
+				a.Expect("(over:bob@mail.example) hello both");
+				c.Expect("(over:bob@mail.example) hello both");
 				a.ExpectStat("User{carol@mail.example,crt=True,127.0.0.1:" + b.Port + ",hps=2}", 5);
+			}
+		}
+
+		[Fact]
+		public void RingShowsEachFloodOnce()
+		{
+			using (Node a = new Node("alice@mail.example"))
+			using (Node b = new Node("bob@mail.example"))
+			using (Node c = new Node("carol@mail.example")) {
+				a.Link(b);
+				b.Link(c);
+				c.Link(a);
+				c.Say("create ring");
+				Thread.Sleep(1000);
+				a.Say("join ring");
+				a.Say("msg round hello");
+				foreach (Node n in new Node[] { a, b, c })
+					n.Expect("(:alice@mail.example) round hello");
+				b.Say("anon psst");
+				foreach (Node n in new Node[] { a, b, c })
+					n.Expect("(:anon) psst");
+				Thread.Sleep(3000);
+				foreach (Node n in new Node[] { a, b, c }) {
+					Assert.Single(Regex.Matches(n.Output, "round hello"));
+					Assert.Single(Regex.Matches(n.Output, "psst"));
+				}
+				Assert.Single(Regex.Matches(c.Output, "alice@mail.example\\) UserJoined"));
 			}
 		}
 

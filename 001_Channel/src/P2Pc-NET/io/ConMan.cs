@@ -748,6 +748,7 @@ namespace P2Pc.net
 			Logger.Log("ConMan" ,3,"Disconnecting all");
 			try
 			{
+				FConnCount = 0;		//counts down from here, so the closed links do not reach 0 and connect all again
 				foreach(CNode n in FKnownNodes.Values)
 				{
 					n.closeLink();
@@ -916,9 +917,10 @@ namespace P2Pc.net
 		//adds a new node to the known nodes, expects socket, returns node
 		public static CNode addToKnownNodes(Socket s)
 		{
-			if(FKnownNodes.Contains(s.RemoteEndPoint.ToString())) return (CNode)FKnownNodes[s.RemoteEndPoint.ToString()];
+			string name = s.RemoteEndPoint.ToString();	//the link may close the socket at once
+			if(FKnownNodes.Contains(name)) return (CNode)FKnownNodes[name];
 			CNode newNode = new CNode(s);
-			FKnownNodes.Add(s.RemoteEndPoint.ToString(),newNode);
+			FKnownNodes.Add(name,newNode);
 			newNode.EvStateChanged += new DNodeChangedEventHandler(NodeStateChanged);
 			onNetInfoChanged(newNode,NetInfoEventType.node);
 			return newNode;

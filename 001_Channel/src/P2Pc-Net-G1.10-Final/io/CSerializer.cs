@@ -314,7 +314,7 @@ namespace P2Pc.io {
             StringBuilder lBuildString = new StringBuilder();
             MatchCollection lMatches = Regex.Matches( lNormWriter.ToString(), "<([^/>]+)>([^<]+)</[^>]+>");
             foreach( Match match in lMatches) {
-               if( !match.Groups[1].Equals( "receiver"))
+               if( !match.Groups[1].Value.Equals( "receiver"))
                   lBuildString.Append( match.Groups[2]);
             }
             pMsg.signature = ((RSACryptoServiceProvider)CConMan.PLocalRSA).SignData( FUtf8Enc.GetBytes( lBuildString.ToString()), Fmd5);
@@ -489,9 +489,10 @@ namespace P2Pc.io {
       private static bool ValidateSig( byte[] pMsg, chatmessage pcm, X509Certificate pCert) {
       // just reconstruct original String
          StringBuilder lBuildString = new StringBuilder();
-         MatchCollection lMatches = Regex.Matches( FUtf8Enc.GetString( pMsg), "<[^/>]+>([^<]+)</[^>]+>");
+         MatchCollection lMatches = Regex.Matches( FUtf8Enc.GetString( pMsg), "<([^/>]+)>([^<]+)</[^>]+>");
          foreach( Match match in lMatches) {
-            lBuildString.Append( match.Groups[1]);
+            if( !match.Groups[1].Value.Equals( "receiver"))
+               lBuildString.Append( match.Groups[2]);
          }
 
          bool lbSuccess = ((RSACryptoServiceProvider)pCert.RSA).VerifyData( FUtf8Enc.GetBytes( lBuildString.ToString()), Fmd5, pcm.signature);

@@ -680,6 +680,7 @@ namespace P2Pc
 				        CConMan.LoadKnownNodes(fs);
                 else 
                     throw new System.Exception();
+                CConMan.globalConnect();
 			} catch (Exception) {
                 ClMsgDias.Warn("Error opening/reading Node File " + mstrPeersFile + "!",
                             main_window);
@@ -694,6 +695,7 @@ namespace P2Pc
 		public void disconnect_peers (Object obj, EventArgs e)
 		{
 			write_status ("Disconnecting peers ...");
+			CConMan.globalDisConnect();
 		}
 		
 		

@@ -135,7 +135,9 @@ namespace P2Pc.net {
         /// <param name="pcm">chatmessage to send</param>
         public void sendCM(chatmessage pcm, bool pSign, bool pMID) {
             String mID = "";
-            if (pMID) {
+            if (pcm.Item is ANamedMessage && ((ANamedMessage)pcm.Item).messageid != null)
+                mID = ((ANamedMessage)pcm.Item).messageid; // keeps the id of its origin on every link
+            if (pMID && mID == "") {
                 mID = CreateMID(pcm.Item is ObscureMessage);
             }
             if (pcm.Item is ANamedMessage)
