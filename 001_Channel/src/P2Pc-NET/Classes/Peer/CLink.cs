@@ -133,6 +133,7 @@ namespace P2Pc.net {
         /// signs and serializes a chatmessage and sends along the socket
         /// </summary>
         /// <param name="pcm">chatmessage to send</param>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public void sendCM(chatmessage pcm, bool pSign, bool pMID) {
             String mID = "";
             if (pcm.Item is ANamedMessage && ((ANamedMessage)pcm.Item).messageid != null)
