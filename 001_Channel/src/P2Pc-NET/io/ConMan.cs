@@ -616,7 +616,7 @@ namespace P2Pc.net
 
 			Logger.Log("ConMan" ,4,"state changed for node "+sender);
 
-			if(!FbOnlyNode && FConnCount==0)
+			if(!FbOnlyNode && FConnCount==0 && e==null)	//lost links, not a link closed on purpose
 				globalConnect();
 		}
 
@@ -748,7 +748,6 @@ namespace P2Pc.net
 			Logger.Log("ConMan" ,3,"Disconnecting all");
 			try
 			{
-				FConnCount = 0;		//counts down from here, so the closed links do not reach 0 and connect all again
 				foreach(CNode n in FKnownNodes.Values)
 				{
 					n.closeLink();

@@ -171,7 +171,7 @@ namespace P2Pc.net {
             if(FLink != null) {
                 FLink.Close();
                 FLink = null;
-                if(FStateChanged != null) FStateChanged(this, null);
+                if(FStateChanged != null) FStateChanged(this, EventArgs.Empty);	//closed on purpose
                 Logger.Log("Node:"+FRemoteEndPoint,4,"closed link");
             }
         }
