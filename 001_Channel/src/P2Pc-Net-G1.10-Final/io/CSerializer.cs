@@ -311,13 +311,7 @@ namespace P2Pc.io {
             // sadly, we have to get rid of the receivers tag here 
             // before being able to sign the XML (-->different members IDs on many sites)
             // just get rid of the tag and all inner tags...
-            StringBuilder lBuildString = new StringBuilder();
-            MatchCollection lMatches = Regex.Matches( lNormWriter.ToString(), "<([^/>]+)>([^<]+)</[^>]+>");
-            foreach( Match match in lMatches) {
-               if( !match.Groups[1].Value.Equals( "receiver"))
-                  lBuildString.Append( match.Groups[2]);
-            }
-            pMsg.signature = ((RSACryptoServiceProvider)CConMan.PLocalRSA).SignData( FUtf8Enc.GetBytes( lBuildString.ToString()), Fmd5);
+            pMsg.signature = ((RSACryptoServiceProvider)CConMan.PLocalRSA).SignData( FUtf8Enc.GetBytes( SignedText( lNormWriter.ToString())), Fmd5);
             pMsg.signtype = SignType.MD5;
             pMsg.signtypeSpecified = true;
          } else {
@@ -486,16 +480,20 @@ namespace P2Pc.io {
          return x509;
       }
 
-      private static bool ValidateSig( byte[] pMsg, chatmessage pcm, X509Certificate pCert) {
-      // just reconstruct original String
+      /// <summary> the texts of the leaf elements but the receivers: what build signs and ValidateSig checks</summary>
+      private static String SignedText( String pXML) {
          StringBuilder lBuildString = new StringBuilder();
-         MatchCollection lMatches = Regex.Matches( FUtf8Enc.GetString( pMsg), "<([^/>]+)>([^<]+)</[^>]+>");
+         MatchCollection lMatches = Regex.Matches( pXML, "<([^/>]+)>([^<]+)</[^>]+>");
          foreach( Match match in lMatches) {
             if( !match.Groups[1].Value.Equals( "receiver"))
                lBuildString.Append( match.Groups[2]);
          }
+         return lBuildString.ToString();
+      }
 
-         bool lbSuccess = ((RSACryptoServiceProvider)pCert.RSA).VerifyData( FUtf8Enc.GetBytes( lBuildString.ToString()), Fmd5, pcm.signature);
+      private static bool ValidateSig( byte[] pMsg, chatmessage pcm, X509Certificate pCert) {
+      // just reconstruct original String
+         bool lbSuccess = ((RSACryptoServiceProvider)pCert.RSA).VerifyData( FUtf8Enc.GetBytes( SignedText( FUtf8Enc.GetString( pMsg))), Fmd5, pcm.signature);
          if( !lbSuccess)
             Logger.Log( "SigValidator", Logger.VERBOSE, "Validation failed", pcm);
 
