@@ -312,6 +312,18 @@ namespace P2Pc.GUI.Tests
 				Thread.Sleep(1000);
 				Assert.True(((CNode)CConMan.PKnownNodes[name]).PbLinked);
 
+				Select("Default");
+				for (int i = 0; i < 6; i++) {
+					Act(() => ((TextView)Find("main_window", "entry1")).Buffer.Text = "over the link " + i);
+					Click("main_window", "send_button");
+				}
+				other.Expect("over the link 5");
+				using (Node third = new Node(null)) {
+					File.WriteAllText("seeds.xml", File.ReadAllText("seeds.xml").Replace(name, "127.0.0.1:" + third.Port));
+					Menu("connect_peers");
+					third.Expect("Got connection");
+				}
+
 				File.Delete("seeds.xml");
 				Menu("quit");
 				Assert.Contains("<Address>" + name + "</Address>", File.ReadAllText("seeds.xml"));

@@ -607,12 +607,9 @@ namespace P2Pc.net
 		{
 			onNetInfoChanged(sender,NetInfoEventType.node);
 			
-			if(!((CNode)sender).PbLinked)
-				FConnCount--;
-			else
-			{
-				FConnCount++;
-			}
+			byte count = 0;			//number of nodes linked, not events
+			lock(FKnownNodes.SyncRoot) foreach(CNode n in FKnownNodes.Values) if(n.PbLinked && !n.FbLocal) count++;
+			FConnCount = count;
 
 			Logger.Log("ConMan" ,4,"state changed for node "+sender);
 
