@@ -111,17 +111,18 @@ namespace P2Pc.Tests
 				a.Link(b);
 				b.Link(c);
 				c.Link(a);
+				Node[] ring = { a, b, c };
 				c.Say("create ring");
 				Thread.Sleep(1000);
 				a.Say("join ring");
 				a.Say("msg round hello");
-				foreach (Node n in new Node[] { a, b, c })
+				foreach (Node n in ring)
 					n.Expect("(:alice@mail.example) round hello");
 				b.Say("anon psst");
-				foreach (Node n in new Node[] { a, b, c })
+				foreach (Node n in ring)
 					n.Expect("(:anon) psst");
 				Thread.Sleep(3000);
-				foreach (Node n in new Node[] { a, b, c }) {
+				foreach (Node n in ring) {
 					Assert.Single(Regex.Matches(n.Output, "round hello"));
 					Assert.Single(Regex.Matches(n.Output, "psst"));
 				}
