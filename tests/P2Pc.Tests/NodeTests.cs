@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -51,6 +53,26 @@ namespace P2Pc.Tests
 				a.Say("close 127.0.0.1:" + b.Port);
 				a.Say("s");
 				a.Expect("Node{127.0.0.1:" + b.Port + ",lnk=False");
+				// linked again, a node known for a while routes to its peer at the hello, the hello sent just before it
+				a.Link(b);
+				b.ExpectStat("User{alice@mail.example,", 3);
+			}
+		}
+
+		[Fact]
+		public void LinkIsLostWhenPeerClosesMidMessageOrAnnouncesTooMuch()
+		{
+			using (Node a = new Node(null)) {
+				foreach (string sent in new string[] { "12", "100\r\n<chatmessage", "2000000000\r\n" }) {
+					using (TcpClient c = new TcpClient("127.0.0.1", a.Port)) {
+						a.Expect("Got connection");
+						c.GetStream().Write(Encoding.ASCII.GetBytes(sent), 0, sent.Length);
+						Thread.Sleep(500);
+						// closed in the size or in the body; an oversized message is refused while the peer waits
+						if (!sent.StartsWith("2000000000")) c.Client.Shutdown(SocketShutdown.Send);
+						a.ExpectStat("Node{" + c.Client.LocalEndPoint + ",lnk=False", 5);
+					}
+				}
 			}
 		}
 

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
@@ -29,6 +30,20 @@ namespace P2Pc.Tests
 				b.Expect("(secret:alice@mail.example) hello member");
 				b.Say("msgto secret hello owner");
 				a.Expect("(secret:bob@mail.example) hello owner");
+
+				// bob back on a new node learns the channel, himself a member, from alice: the first text fetches the key
+				b.Dispose();
+				using (Node b2 = new Node("bob@mail.example")) {
+					b2.Link(a);
+					b2.ExpectStat("Channel{secret,", 25);
+					b2.Say("join secret");
+					b2.Say("msg back again");
+					a.Expect("(:bob@mail.example) back again");
+					a.Say("msgto secret are you back");
+					Thread.Sleep(3000);
+					a.Say("msgto secret welcome back");
+					b2.Expect("(secret:alice@mail.example) welcome back");
+				}
 			}
 		}
 
@@ -60,6 +75,9 @@ namespace P2Pc.Tests
 		{
 			using (Node a = new Node("alice@mail.example"))
 			using (Node b = new Node("bob@mail.example")) {
+				// b's CA file is a bundle: another CA's certificate, then ours
+				string ours = Path.Combine(b.Dir, "cacert.pem");
+				File.WriteAllText(ours, File.ReadAllText(Path.Combine(Certs.Make("other"), "cacert.pem")) + File.ReadAllText(ours));
 				a.Link(b);
 				b.ExpectStat("User{alice@mail.example,crt=False", 25);
 				a.Say("cert bob@mail.example");

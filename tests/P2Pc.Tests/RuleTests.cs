@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 using P2Pc.io;
 using P2Pc.net;
 using P2Pc.util;
@@ -118,6 +119,10 @@ namespace P2Pc.Tests
 
 			((CertificateMessage)cm.Item).certificate = new CertificateType("testuser@mail.example", CConMan.PLocalX509Cert);
 			Assert.Equal(typeof(CertificateMessage), CSerializer.parse(CSerializer.build(cm, true))[0].Item.GetType());
+
+			// bytes that are no certificate at all
+			((CertificateMessage)cm.Item).certificate = new CertificateType("testuser@mail.example", Utf8.GetBytes("no certificate"));
+			Assert.Throws<ECertificateException>(() => CSerializer.parse(CSerializer.build(cm, true)));
 		}
 
 		[Fact]
@@ -129,6 +134,9 @@ namespace P2Pc.Tests
 			string enc = CEncryption.SymEncrypt("closed channel text", des);
 			Assert.DoesNotContain("closed", Utf8.GetString(Convert.FromBase64String(enc)));
 			Assert.Equal("closed channel text", CEncryption.SymDecrypt(enc, des));
+			// a text that ends in the last of its 8-byte blocks
+			string sixty = new string('x', 59) + "y";
+			Assert.Equal(sixty, CEncryption.SymDecrypt(CEncryption.SymEncrypt(sixty, des), des));
 
 			// RSA in 117-byte blocks: one block, exactly one, and several
 			foreach (int n in new int[] { 8, 117, 300 }) {
@@ -136,6 +144,26 @@ namespace P2Pc.Tests
 				byte[] sealed_ = CEncryption.AsymEncrypt(plain, CConMan.PLocalUser.PRSAM);
 				Assert.Equal((n + 116) / 117 * 128, sealed_.Length);
 				Assert.Equal(plain, CEncryption.AsymDecrypt(sealed_, CConMan.PLocalRSAM));
+			}
+			// a channel key may end in zero bytes
+			byte[] key = { 1, 35, 69, 103, 137, 171, 0, 0 };
+			Assert.Equal(key, CEncryption.AsymDecrypt(CEncryption.AsymEncrypt(key, CConMan.PLocalUser.PRSAM), CConMan.PLocalRSAM));
+		}
+
+		[Fact]
+		public void NetInfoChangeReachesEveryHandler()
+		{
+			int calls = 0;
+			DNetInfoChangedEventHandler h = (s, e) => Interlocked.Increment(ref calls);
+			CConMan.EvNetInfoChanged += h;
+			CConMan.EvNetInfoChanged += h;
+			try {
+				CConMan.addToKnownUsers("newcomer-" + Guid.NewGuid() + "@mail.example");
+				for (int i = 0; i < 50 && calls < 2; i++) Thread.Sleep(100);
+				Assert.Equal(2, calls);
+			} finally {
+				CConMan.EvNetInfoChanged -= h;
+				CConMan.EvNetInfoChanged -= h;
 			}
 		}
 

@@ -20,6 +20,7 @@ namespace P2Pc.net
 		private string FName;
 		private string FTopic;
 		private DES FSymAlgo;
+		private bool FbKeySet;	// the DES makes up a key when asked for one it has not got
 		private ArrayList FUsers;
 		private DateTime FLastChannelMsg;
 		#endregion
@@ -50,6 +51,7 @@ namespace P2Pc.net
 				FSymAlgo.Mode = CipherMode.CBC;
 				FSymAlgo.Padding = PaddingMode.PKCS7;
 				FSymAlgo.GenerateKey();
+				FbKeySet = true;
 			}
 		}
 	
@@ -67,6 +69,7 @@ namespace P2Pc.net
 			FSymAlgo.Mode = CipherMode.CBC;
 			FSymAlgo.Padding = PaddingMode.PKCS7;
 			FSymAlgo.Key = key;
+			FbKeySet = true;
 		}
 		
 	
@@ -302,10 +305,12 @@ namespace P2Pc.net
 			string text = "";
 			if(FbClosed){
 				try{
+					if(!FbKeySet)
+						throw new EDecryptingException("no key yet");	// a made-up key decrypts to garbage
 					FSymAlgo.IV = mm.text.iv;
 					text = CEncryption.SymDecrypt(mm.text.Value, FSymAlgo);
 				}catch(Exception e){
-					if(FSymAlgo.Key == null || FSymAlgo.Key.Length == 0 ){
+					if(!FbKeySet){
 						//we are probably just closed, try again later. => request key
 						chatmessage cm = new chatmessage(typeof(GetKeyMessage),32,false);
 						((GetKeyMessage)cm.Item).channel = FName;
@@ -389,7 +394,7 @@ namespace P2Pc.net
 
 		public byte[] PSymKey{
 			get{ return FSymAlgo.Key; }
-			set{ FSymAlgo.Key = value; Logger.Log("Channel:"+FName, 3, "Key set");}
+			set{ FSymAlgo.Key = value; FbKeySet = true; Logger.Log("Channel:"+FName, 3, "Key set");}
 		}
 		
 		public System.Security.Cryptography.SymmetricAlgorithm PSymAlgo{

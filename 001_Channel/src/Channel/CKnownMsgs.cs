@@ -40,7 +40,7 @@ namespace P2Pc.net
 				foreach(Object MID in FTable2.Keys)
 				{
 					TimeSpan ts = DateTime.Now - (DateTime) FTable2[MID];
-					if ( ts.Minutes > 0 )
+					if ( ts.TotalMinutes >= 1 )
 					{
 						FTable.Remove( MID );
 						Logger.Log("KnownMIDs",5, "removed MID...");

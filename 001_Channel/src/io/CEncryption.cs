@@ -96,10 +96,12 @@ namespace P2Pc.io
 			String omsg = "";
 			try
 			{
+				// the sender pads with zeros and flushes no padding block: every block is text
+				sa.Padding = PaddingMode.None;
 				CryptoStream encStream = new CryptoStream(ms, sa.CreateDecryptor(),
 						CryptoStreamMode.Write);
 				encStream.Write(binaryData, 0, binaryData.Length);
-				encStream.Flush();
+				encStream.FlushFinalBlock();
 				ms.Flush();
 				Logger.Log(@"SymDecrypt", 5, @"decrypted to "+ms.Length
 						+" bytes of data,removing trailing zeros");
@@ -141,7 +143,7 @@ namespace P2Pc.io
 		
 		public static byte[] AsymDecrypt(byte[] msg, RSAManaged aa)
 		{
-			int i=0;
+			int i=0, len=0;
 			byte[] temp = new byte[128];
 			byte[] msgdec = new byte[(msg.Length/128)*117];
 			byte[] tdecmsg = null;
@@ -154,14 +156,17 @@ namespace P2Pc.io
 				Buffer.BlockCopy(msg, i*128, temp, 0, 128);
 				tdecmsg = PKCS1.Decrypt_v15(aa, temp);
 				Buffer.BlockCopy(tdecmsg, 0, msgdec, i*117, tdecmsg.Length);
+				len = i*117 + tdecmsg.Length;
 				i++;
 			}
 			
 			Logger.Log(@"AsymDecrypt", 5, @"decrypted("+msgdec.Length+@") "
 					+@" with zeros");
 			
-			byte[] msgnolead = RemoveTrailingZeroes(msgdec);
-			Logger.Log(@"AsymDecrypt", 5, @"zeros removed, final bytes("+
+			// the blocks' own bytes: binary data, such as a key, may end in zeros
+			byte[] msgnolead = new byte[len];
+			Buffer.BlockCopy(msgdec, 0, msgnolead, 0, len);
+			Logger.Log(@"AsymDecrypt", 5, @"cut to the decrypted bytes, final bytes("+
 					msgnolead.Length+@"):");
 
 			return msgnolead;

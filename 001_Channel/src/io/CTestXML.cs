@@ -25,6 +25,7 @@ namespace P2Pc.io
 				ret = CSerializer.build(cm, true);
 			}catch(Exception e){
 				Console.WriteLine("Error:" + e);
+				throw;
 			}
 			Console.WriteLine("Build XML String:\n"+FUtf8Enc.GetString(ret));
 			Console.WriteLine("-------------------------");
@@ -42,6 +43,7 @@ namespace P2Pc.io
 				
 			}catch(Exception e){
 				Console.WriteLine("Error:" + e);
+				throw;
 			}
 			Console.WriteLine("Type:" + ((JoinMessage)(rr[0].Item)).CMType.Name);
 			Console.WriteLine("chan:" + ((JoinMessage)rr[0].Item).channel);
@@ -61,7 +63,7 @@ namespace P2Pc.io
 		}
 		
 		private  void Save(string filename, byte[] data){
-			using(FileStream fs = File.OpenWrite(filename)){
+			using(FileStream fs = File.Create(filename)){
 				fs.Write(data, 0, data.Length);
 			}
 		}

@@ -61,7 +61,7 @@ namespace P2Pc.net
 				FTimer.Stop();
 				FTimer = null;
 				globalDisConnect();
-				FLocalListeningSocket.Close();
+				if(FLocalListeningSocket!=null) FLocalListeningSocket.Close();
 				FLocalListeningSocket = null;
 				FKnownChannels.Clear();
 				FKnownNodes.Clear();
@@ -159,7 +159,7 @@ namespace P2Pc.net
 				bool bFlood = true;
 				if(chm.channel==null) chm.channel="";
 				if(null!=(c = FKnownChannels[chm.channel] as CChannel)) bFlood = c.processCM(chm,sender);
-				else addToKnownChannels(chm);
+				else c = addToKnownChannels(chm);
 
 				if(pcm.ttl==0) Logger.Log("ConMan" ,2,"ttl reached 0",pcm);
 				else if(bFlood) floodCM(pcm,senderNode);
@@ -268,8 +268,8 @@ namespace P2Pc.net
 				if(null!=(c = FKnownChannels[mm.channel] as CChannel))
 				{
 					if(c.PbLocalUserMember) c.processMM(mm,senderNode);
-					else addToKnownChannels(mm.channel);
 				}
+				else addToKnownChannels(mm.channel);
 
 				if(pcm.ttl==0) Logger.Log("ConMan" ,2,"ttl reached 0",pcm);
 				else if(mm.receiver!=null)
@@ -623,7 +623,8 @@ namespace P2Pc.net
 		{
 			Logger.Log("ConMan" ,3,niet+"-InfoChanged: "+sender);
 			NetInfoChangedEventArgs nic = new NetInfoChangedEventArgs(niet);
-			if(EvNetInfoChanged!=null) EvNetInfoChanged.BeginInvoke(sender,nic,null,null);
+			if(EvNetInfoChanged!=null)	//BeginInvoke takes one target at a time
+				foreach(DNetInfoChangedEventHandler h in EvNetInfoChanged.GetInvocationList()) h.BeginInvoke(sender,nic,null,null);
 		}
 		
 
@@ -661,7 +662,7 @@ namespace P2Pc.net
 					//build chanMSGs for channels where local user is member and about <need>to expire
 					foreach(CChannel c in FKnownChannels.Values)
 					{
-						if(c.PName!="" && c.PbLocalUserMember && (DateTime.Now-c.PLastChannelMessage).Seconds>50) 
+						if(c.PName!="" && c.PbLocalUserMember && (DateTime.Now-c.PLastChannelMessage).TotalSeconds>50) 
 							toSend.Add(c.buildChannelCM());
 					}
 				}
@@ -930,7 +931,7 @@ namespace P2Pc.net
 			{
 				if(pcm.flood && pcm.ttl>0)
 				{
-					foreach(DictionaryEntry de in FKnownNodes)
+					foreach(DictionaryEntry de in (Hashtable)FKnownNodes.Clone())	//a copy: links add nodes meanwhile
 					{
 						try
 						{
@@ -959,7 +960,7 @@ namespace P2Pc.net
 			nicks = new ArrayList();
 			temp = new ArrayList();
 
-			foreach(DictionaryEntry de in FKnownNodes)
+			foreach(DictionaryEntry de in (Hashtable)FKnownNodes.Clone())	//a copy: links add nodes meanwhile
 			{
 				try
 				{
@@ -1012,11 +1013,12 @@ namespace P2Pc.net
 			ArrayList list = new ArrayList();
 			Random r = new Random();
 			int limit = r.Next(3,6);
-			CUser[] users = new CUser[FKnownUsers.Count];
+			Hashtable known = (Hashtable)FKnownUsers.Clone();	//a copy: links add users meanwhile
+			CUser[] users = new CUser[known.Count];
 		
 			Logger.Log("ConMan" ,3,"building anon msg with "+limit+" links");
 
-			FKnownUsers.Values.CopyTo(users,0);
+			known.Values.CopyTo(users,0);
 
 			bool bCertKnown = false;
 			foreach(CUser w in users)
@@ -1027,7 +1029,7 @@ namespace P2Pc.net
 
 			while(list.Count<limit) 
 			{
-				int select = r.Next(FKnownUsers.Count);
+				int select = r.Next(users.Length);
 				if(users[select].PCert!=null) list.Add(users[select]);
 			}
 

@@ -122,8 +122,12 @@ namespace P2Pc.io {
 
             // lookup part
                if( lCertSR.StartsWith("-----")) {
-                  Match lMatch = Regex.Match(lCertSR, "-*BEGIN CERTIFICATE-*\n(.*)\n-*END CERTIFICATE-*", RegexOptions.Singleline);
-                  lCertSR = lMatch.Groups[1].ToString();
+                  // one certificate a match; of several, ours is the one issued by rootadmin
+                  MatchCollection lMatches = Regex.Matches(lCertSR, "-*BEGIN CERTIFICATE-*\n(.*?)\n-*END CERTIFICATE-*", RegexOptions.Singleline);
+                  lCertSR = lMatches[0].Groups[1].ToString();
+                  foreach( Match lMatch in lMatches)
+                     if( new X509Certificate( Convert.FromBase64String( lMatch.Groups[1].ToString())).IssuerName.IndexOf( "rootadmin@ca.example") > 0)
+                        lCertSR = lMatch.Groups[1].ToString();
                }
                FileStream lRoot = File.Create( "ca.cer");
                using( lRoot) {
@@ -344,7 +348,7 @@ namespace P2Pc.io {
 
          if( null == x509) {
             Logger.Log( "X509Creator", Logger.VERBOSE, "Creation of x509Cert failed", cmsg);
-            return null;
+            throw new ECertificateException( "Certificate could not be read->Msg:" + cmsg);
          }
          Logger.Log( "X509Creator", Logger.SUPERFINE, "x509Cert created, Subject:" + x509.SubjectName);
          Logger.Log( "X509Creator", Logger.SUPERFINE, "Isuer:" + x509.IssuerName);

@@ -49,6 +49,7 @@ namespace P2Pc.net {
         #endregion
 
         private bool FbStayConnected = true;
+        private const int FMaxMsgSize = 0x1000000; // 16 MB, far above the largest chatmessage
 
         /// <summary>
         /// Initializes a new instance of CLink (for serializiation usage only)
@@ -205,23 +206,32 @@ namespace P2Pc.net {
                     rdByte = 0;
                     pcms = null;
                     while(rdByte != 13 && rdByte < 0x3a) {
-                        FSocket.Receive(data, byteCnt, 1,SocketFlags.None);
+                        if(FSocket.Receive(data, byteCnt, 1,SocketFlags.None) == 0)
+                            ClosedByPeer();
                         FiRx++;
                         rdByte = data[byteCnt++];
                     }
                     if(rdByte == 13) {
-                        FSocket.Receive(data, byteCnt, 1,SocketFlags.None);
+                        if(FSocket.Receive(data, byteCnt, 1,SocketFlags.None) == 0)
+                            ClosedByPeer();
                         FiRx++;
                         if(data[byteCnt] == 10) { // got 13 -> 10
                             try {
                                 rdCtr = Int32.Parse(FAasciiEnc.GetString(data, 0, byteCnt - 1));
                             } catch(Exception ex) { Logger.Log("Link:"+FRemoteEndPoint, 3, "Error ASCII-parsing Received size", ex); }
                             Logger.Log("Link:"+FRemoteEndPoint,4,"Received size:"+rdCtr);
+                            if(rdCtr > FMaxMsgSize) {
+                                FSocket.Close(); // the size is not ours to allocate: the link is lost
+                                throw new ENetException("Received size too large:" + rdCtr);
+                            }
                             if(rdCtr > 0) {
                                 rxCtr = 0;
                                 rx = new byte[rdCtr];
                                 while(rxCtr < rdCtr) {
-                                    rxCtr += FSocket.Receive(rx, rxCtr, rdCtr - rxCtr, SocketFlags.None);
+                                    int got = FSocket.Receive(rx, rxCtr, rdCtr - rxCtr, SocketFlags.None);
+                                    if(got == 0)
+                                        ClosedByPeer();
+                                    rxCtr += got;
                                 }
                                 FiRx += rxCtr;
                                 if(rxCtr == rdCtr) {
@@ -268,6 +278,15 @@ namespace P2Pc.net {
                     }
                 }
             }
+        }
+
+        /// <summary>
+        /// a receive of no bytes: the peer has closed the connection. Closes the socket,
+        /// so that the receive loop ends and reports the link lost.
+        /// </summary>
+        private void ClosedByPeer() {
+            FSocket.Close();
+            throw new ENetException("Connection closed by peer");
         }
 
         private string CreateMID(bool bAnon) {

@@ -130,7 +130,7 @@ namespace P2Pc.net {
                 Logger.Log("Node:"+FRemoteEndPoint, 2, "Too short intervall 4 RoutingCM", msg);
             }
             else {
-                FLastRoutingCM = DateTime.Now;
+                if(msg.Item is RoutingMessage) FLastRoutingCM = DateTime.Now;
 
                 try {
                     FLink.sendCM(msg,pSign,pMID);
