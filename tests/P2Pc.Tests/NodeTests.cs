@@ -73,6 +73,11 @@ namespace P2Pc.Tests
 						a.ExpectStat("Node{" + c.Client.LocalEndPoint + ",lnk=False", 5);
 					}
 				}
+				// links closed as soon as they are made: the node goes on listening
+				for (int i = 0; i < 300; i++)
+					using (TcpClient c = new TcpClient("127.0.0.1", a.Port))
+						c.Client.Shutdown(SocketShutdown.Send);
+				a.ExpectStat("Node{0.0.0.0:" + a.Port + ",lnk=True", 5);
 			}
 		}
 

@@ -43,9 +43,9 @@ namespace P2Pc.net {
             :this() {
             if(ps.Connected) {
                 FbCreating = true;
+                FRemoteEndPoint = (IPEndPoint)ps.RemoteEndPoint; // read first: the peer may close the link at once
                 FLink = new CLink(ps, this);
                 FLink.EvStateChanged += new DLinkChangedEventHandler(ConnStateChanged);
-                FRemoteEndPoint = (IPEndPoint)ps.RemoteEndPoint;
                 //someone knows us but us dont him let him penetrate us (or let 
                 //us penetrate him) [he knows us beause we know him]
                 FMetric = 5;
