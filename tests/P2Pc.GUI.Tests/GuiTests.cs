@@ -89,7 +89,7 @@ namespace P2Pc.GUI.Tests
 				if (Dialogs.Count > dialogs) Gdk.Threads.Leave();
 				done.Set();
 			});
-			done.WaitOne();
+			Assert.True(done.WaitOne(60000), "the GUI does not answer");
 			if (ex != null) throw new Exception("in the GUI", ex);
 			return ret;
 		}
@@ -280,6 +280,15 @@ namespace P2Pc.GUI.Tests
 			Act(activate);
 			Click("nodeinfo_dialog", "remove_node_button");
 			Assert.False(CConMan.PKnownNodes.Contains(name));
+			// the peers list shown no longer has it
+			Assert.DoesNotContain(name, OnGui(() => {
+				TreeModel peers = ((TreeView)Find("preferences_dialog", "peers_treeview")).Model;
+				string shown = "";
+				TreeIter it;
+				for (bool more = peers.GetIterFirst(out it); more; more = peers.IterNext(ref it))
+					shown += peers.GetValue(it, 0) + "\n";
+				return shown;
+			}));
 			Click("preferences_dialog", "close_preferences_button");
 		}
 
@@ -376,6 +385,18 @@ namespace P2Pc.GUI.Tests
 			Assert.Contains("[bob] ", TabText);
 			Assert.Contains("hello alice", TabText);
 			Assert.Equal(2, OnGui(() => FindType<TreeView>(Tabs.CurrentPageWidget).Model.IterNChildren()));
+
+			// a member whose nick is no mail address: the tab fails to write him, and goes on
+			using (Node dave = new Node("dave")) {
+				dave.Say("open 127.0.0.1:" + CConMan.PLocalListenPort);
+				Thread.Sleep(1500);
+				dave.Say("join talk");
+				Thread.Sleep(1500);
+				peer.Say("msgto talk still here");
+				Thread.Sleep(1500);
+				Select("talk");
+				Assert.Contains("still here", TabText);
+			}
 		}
 
 		[Fact]

@@ -13,7 +13,7 @@ namespace P2Pc.Tests
 	public static class Certs
 	{
 		public static readonly string Root = FindRoot();
-		public static readonly string Dir = Make("ca", "alice@mail.example", "bob@mail.example", "carol@mail.example", "testuser@mail.example");
+		public static readonly string Dir = Make("ca", "alice@mail.example", "bob@mail.example", "carol@mail.example", "testuser@mail.example", "dave");
 
 		static string FindRoot()
 		{

@@ -106,8 +106,8 @@ namespace P2Pc.gui
 
         protected void remove_node(object sender, EventArgs e)
         {
-            mUpdatePeersMethod.Invoke();
             moPL.remove_node(moNode);
+            mUpdatePeersMethod.Invoke();
             nodeinfo_dialog.Hide();
         }
 	}

@@ -96,35 +96,38 @@ namespace P2Pc.gui {
 			}
 			
 			
-			String strUser = "*Anonym*@nowhere";
-            if (e.affectedUser != null) strUser = e.affectedUser.PNick;
-		
-			String strMsg;
-			switch (e.type) {
-				case ChannelEventType.Message:
-					strMsg = e.text;
-					break;
-				case ChannelEventType.UserWantsToJoin:
-					strMsg = "[User wants to join this channel.]";
-					break;
-				case ChannelEventType.UserJoined:
-					userupdate();
-					strMsg = "[User joined this channel.]";
-					break;
-				case ChannelEventType.UserLeft:
-					userupdate();
-					strMsg = "[User has left this channel.]";
-					break;
-				default:
-					strMsg = e.type.ToString();
-					break;
-			}
+			try {
+				String strUser = "*Anonym*@nowhere";
+				if (e.affectedUser != null) strUser = e.affectedUser.PNick;
 			
-			writeMsg(strUser, strMsg);
-			
-			if (P2Pc_GUI.mbGdkLockThread) {
-				Gdk.Threads.Leave();
-				P2Pc_GUI.mbGdkLockThread = false;
+				String strMsg;
+				switch (e.type) {
+					case ChannelEventType.Message:
+						strMsg = e.text;
+						break;
+					case ChannelEventType.UserWantsToJoin:
+						strMsg = "[User wants to join this channel.]";
+						break;
+					case ChannelEventType.UserJoined:
+						userupdate();
+						strMsg = "[User joined this channel.]";
+						break;
+					case ChannelEventType.UserLeft:
+						userupdate();
+						strMsg = "[User has left this channel.]";
+						break;
+					default:
+						strMsg = e.type.ToString();
+						break;
+				}
+				
+				writeMsg(strUser, strMsg);
+			} finally {
+				// also after an error: else the lock stays taken and the GUI hangs
+				if (P2Pc_GUI.mbGdkLockThread) {
+					Gdk.Threads.Leave();
+					P2Pc_GUI.mbGdkLockThread = false;
+				}
 			}
 		}
 

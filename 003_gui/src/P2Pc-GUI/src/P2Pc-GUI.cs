@@ -488,13 +488,13 @@ namespace P2Pc
 		public void change_topic (IChannel oChannel, String strNewTopic)
 		{
 			try {
+				oChannel.PTopic = strNewTopic;
+
 				String strTooltip = strNewTopic;
 				if (oChannel.PTopic != null) strTooltip = oChannel.PTopic;
 				strTooltip = (strTooltip == "" ? "(Topic not defined)" : "Topic: \"" + strTooltip) 
 				             + "\"\nChannel is " + (oChannel.PbClosed ? "closed." : "open."); 
 				mTooltips.SetTip (combo_entry1, strTooltip, null);
-
-				oChannel.PTopic = strNewTopic;
 
 			} catch (Exception e) {
 				ClMsgDias.Warn("Could not send accept message to user:\n" + e,
@@ -618,8 +618,8 @@ namespace P2Pc
 				try {
 					hostIP = Dns.GetHostByName (strHost).AddressList[0];
 				} catch (Exception e) {
-					Console.WriteLine("failed to look up hostname:" + e, 
-					                  main_window);
+					ClMsgDias.Warn("Failed to look up hostname:\n" + e,
+					               main_window);
 					bRet=false;
 				}
 			}
@@ -758,7 +758,7 @@ namespace P2Pc
 			moActualChannel = (ClGuiChannel) mhtOpenChannels[label];
 			
 			if (moActualChannel.Channel.PName == "") IsSecure = mbAnonymize;
-			if (moActualChannel.Channel.PbClosed) IsSecure = true; else IsSecure = false;
+			else if (moActualChannel.Channel.PbClosed) IsSecure = true; else IsSecure = false;
 			
 			String strTooltip = "";
 			if (moActualChannel.Channel.PTopic != null) strTooltip = moActualChannel.Channel.PTopic;
@@ -785,7 +785,7 @@ namespace P2Pc
 		private void write_status (String str)
 		{
 			statusbar1.Pop (mnStatusMsgContextID);
-			mnStatusMsgContextID = statusbar1.Push (statusbar1.GetContextId (str), str);
+			statusbar1.Push (mnStatusMsgContextID = statusbar1.GetContextId (str), str);
 		}
 
 		/// <summary>
