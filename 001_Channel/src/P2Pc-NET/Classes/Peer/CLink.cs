@@ -207,30 +207,28 @@ namespace P2Pc.net {
                     pcms = null;
                     while(rdByte != 13 && rdByte < 0x3a) {
                         if(FSocket.Receive(data, byteCnt, 1,SocketFlags.None) == 0)
-                            ClosedByPeer();
+                            LoseLink("Connection closed by peer");
                         FiRx++;
                         rdByte = data[byteCnt++];
                     }
                     if(rdByte == 13) {
                         if(FSocket.Receive(data, byteCnt, 1,SocketFlags.None) == 0)
-                            ClosedByPeer();
+                            LoseLink("Connection closed by peer");
                         FiRx++;
                         if(data[byteCnt] == 10) { // got 13 -> 10
                             try {
                                 rdCtr = Int32.Parse(FAasciiEnc.GetString(data, 0, byteCnt - 1));
                             } catch(Exception ex) { Logger.Log("Link:"+FRemoteEndPoint, 3, "Error ASCII-parsing Received size", ex); }
                             Logger.Log("Link:"+FRemoteEndPoint,4,"Received size:"+rdCtr);
-                            if(rdCtr > FMaxMsgSize) {
-                                FSocket.Close(); // the size is not ours to allocate: the link is lost
-                                throw new ENetException("Received size too large:" + rdCtr);
-                            }
+                            if(rdCtr > FMaxMsgSize)
+                                LoseLink("Received size too large:" + rdCtr);
                             if(rdCtr > 0) {
                                 rxCtr = 0;
                                 rx = new byte[rdCtr];
                                 while(rxCtr < rdCtr) {
                                     int got = FSocket.Receive(rx, rxCtr, rdCtr - rxCtr, SocketFlags.None);
                                     if(got == 0)
-                                        ClosedByPeer();
+                                        LoseLink("Connection closed by peer");
                                     rxCtr += got;
                                 }
                                 FiRx += rxCtr;
@@ -281,12 +279,12 @@ namespace P2Pc.net {
         }
 
         /// <summary>
-        /// a receive of no bytes: the peer has closed the connection. Closes the socket,
-        /// so that the receive loop ends and reports the link lost.
+        /// ends a link whose stream cannot go on (the peer closed it, or sent a size not ours
+        /// to allocate): closes the socket, so that the receive loop ends and reports the link lost.
         /// </summary>
-        private void ClosedByPeer() {
+        private void LoseLink(string pWhy) {
             FSocket.Close();
-            throw new ENetException("Connection closed by peer");
+            throw new ENetException(pWhy);
         }
 
         private string CreateMID(bool bAnon) {
