@@ -82,6 +82,24 @@ namespace P2Pc.Tests
 		}
 
 		[Fact]
+		public void SignedMessagesValidateOnSeveralLinksAtOnce()
+		{
+			Local();
+			byte[] bytes = CSerializer.build(Message("room", "words on every link"), true);
+			int failed = 0;
+			Thread[] links = new Thread[4];
+			for (int t = 0; t < links.Length; t++) {
+				links[t] = new Thread(() => {
+					for (int i = 0; i < 200; i++)
+						try { CSerializer.parse(bytes); } catch (EMessageValidationException) { Interlocked.Increment(ref failed); }
+				});
+				links[t].Start();
+			}
+			foreach (Thread t in links) t.Join();
+			Assert.Equal(0, failed);
+		}
+
+		[Fact]
 		public void SignedKindsNeedALocalUserAndASender()
 		{
 			Local();

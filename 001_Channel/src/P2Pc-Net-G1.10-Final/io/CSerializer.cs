@@ -315,7 +315,8 @@ namespace P2Pc.io {
             // sadly, we have to get rid of the receivers tag here 
             // before being able to sign the XML (-->different members IDs on many sites)
             // just get rid of the tag and all inner tags...
-            pMsg.signature = ((RSACryptoServiceProvider)CConMan.PLocalRSA).SignData( FUtf8Enc.GetBytes( SignedText( lNormWriter.ToString())), Fmd5);
+            lock( Fmd5) // one hash at a time: threads sign and validate at once
+               pMsg.signature = ((RSACryptoServiceProvider)CConMan.PLocalRSA).SignData( FUtf8Enc.GetBytes( SignedText( lNormWriter.ToString())), Fmd5);
             pMsg.signtype = SignType.MD5;
             pMsg.signtypeSpecified = true;
          } else {
@@ -497,7 +498,9 @@ namespace P2Pc.io {
 
       private static bool ValidateSig( byte[] pMsg, chatmessage pcm, X509Certificate pCert) {
       // just reconstruct original String
-         bool lbSuccess = ((RSACryptoServiceProvider)pCert.RSA).VerifyData( FUtf8Enc.GetBytes( SignedText( FUtf8Enc.GetString( pMsg))), Fmd5, pcm.signature);
+         bool lbSuccess;
+         lock( Fmd5) // one hash at a time: the links validate at once
+            lbSuccess = ((RSACryptoServiceProvider)pCert.RSA).VerifyData( FUtf8Enc.GetBytes( SignedText( FUtf8Enc.GetString( pMsg))), Fmd5, pcm.signature);
          if( !lbSuccess)
             Logger.Log( "SigValidator", Logger.VERBOSE, "Validation failed", pcm);
 
