@@ -253,8 +253,12 @@ namespace P2Pc.net {
                                                 else
                                                 if (msg.Item is AUnicastMessage)
                                                     MID = ((AUnicastMessage)msg.Item).messageid;
-                                                if (!CKnownMsgs.isKnown(MID)) {
-                                                    CKnownMsgs.AddMID(MID);
+                                                bool lbKnown;
+                                                lock (typeof(CKnownMsgs)) { // two links may bring the same message at once
+                                                    lbKnown = CKnownMsgs.isKnown(MID);
+                                                    if (!lbKnown) CKnownMsgs.AddMID(MID);
+                                                }
+                                                if (!lbKnown) {
                                                     Logger.Log("Link:"+FRemoteEndPoint,4,"got CM",msg);
                                                     FFatherNode.processCM(msg, this);
                                                 }else
