@@ -44,6 +44,9 @@ namespace P2Pc.GUI.Tests
 		public void Dispose()
 		{
 			if (Peer != null) Peer.Dispose();
+			// the GUI's main loop ends with the test run: no handler may wait for its lock then
+			CConMan.EvNetInfoChanged -= Gui.netinfo_changed;
+			Thread.Sleep(1000);
 			CConMan.Destroy();
 		}
 	}
