@@ -132,7 +132,9 @@ namespace P2Pc.Tests
 		public void Link(Node other)
 		{
 			Say("open 127.0.0.1:" + other.Port);
-			other.Expect("Got connection");
+			other.Expect("Got connection from ");
+			// the other node lists the link once it has greeted us, which may take a while on a busy machine
+			other.ExpectStat("Node{" + other.Expect("\n").Trim() + ",lnk=True", 15);
 			Thread.Sleep(1000);
 		}
 
