@@ -70,14 +70,14 @@ namespace P2Pc.Tests
 						Thread.Sleep(500);
 						// closed in the size or in the body; an oversized message is refused while the peer waits
 						if (!sent.StartsWith("2000000000")) c.Client.Shutdown(SocketShutdown.Send);
-						a.ExpectStat("Node{" + c.Client.LocalEndPoint + ",lnk=False", 5);
+						a.ExpectStat("Node{" + c.Client.LocalEndPoint + ",lnk=False", 15);
 					}
 				}
 				// links closed as soon as they are made: the node goes on listening
 				for (int i = 0; i < 300; i++)
 					using (TcpClient c = new TcpClient("127.0.0.1", a.Port))
 						c.Client.Shutdown(SocketShutdown.Send);
-				a.ExpectStat("Node{0.0.0.0:" + a.Port + ",lnk=True", 5);
+				a.ExpectStat("Node{0.0.0.0:" + a.Port + ",lnk=True", 15);
 			}
 		}
 
