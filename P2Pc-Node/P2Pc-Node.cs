@@ -268,9 +268,9 @@ namespace P2Pc
 				{
 					try
 					{
-						string abc = cmdString.Substring("msgto ".Length);
-						int lti = abc.IndexOf(' ');
-						((IChannel)CConMan.PKnownChannels[abc.Substring(0, lti)]).sendMessage(abc.Substring(lti + 1));
+						string lstrArgs = cmdString.Substring("msgto ".Length);
+						int lti = lstrArgs.IndexOf(' ');
+						((IChannel)CConMan.PKnownChannels[lstrArgs.Substring(0, lti)]).sendMessage(lstrArgs.Substring(lti + 1));
 					}
 					catch (Exception e)
 					{
@@ -281,8 +281,8 @@ namespace P2Pc
 				{
 					try
 					{
-						string abc = cmdString.Substring("msg ".Length);
-						((IChannel)CConMan.PKnownChannels[""]).sendMessage(abc);
+						string lstrText = cmdString.Substring("msg ".Length);
+						((IChannel)CConMan.PKnownChannels[""]).sendMessage(lstrText);
 					}
 					catch (Exception e)
 					{
@@ -307,9 +307,9 @@ namespace P2Pc
 				{
 					try
 					{
-						string abc = cmdString.Substring("acc ".Length);
-						int lti = abc.IndexOf(' ');
-						((IChannel)CConMan.PKnownChannels[abc.Substring(0, lti)]).acceptUser((IUser)CConMan.PKnownUsers[abc.Substring(lti + 1)]);
+						string lstrArgs = cmdString.Substring("acc ".Length);
+						int lti = lstrArgs.IndexOf(' ');
+						((IChannel)CConMan.PKnownChannels[lstrArgs.Substring(0, lti)]).acceptUser((IUser)CConMan.PKnownUsers[lstrArgs.Substring(lti + 1)]);
 					}
 					catch (Exception e)
 					{
@@ -320,11 +320,11 @@ namespace P2Pc
 				{
 					try
 					{
-						string abc = cmdString.Substring("top ".Length);
-						int lti = abc.IndexOf(' ');
-						IChannel lCh = (IChannel)CConMan.PKnownChannels[abc.Substring(0, lti)];
+						string lstrArgs = cmdString.Substring("top ".Length);
+						int lti = lstrArgs.IndexOf(' ');
+						IChannel lCh = (IChannel)CConMan.PKnownChannels[lstrArgs.Substring(0, lti)];
 						if (lCh.PbLocalUserMember)
-							lCh.PTopic = abc.Substring(lti + 1);
+							lCh.PTopic = lstrArgs.Substring(lti + 1);
 					}
 					catch (Exception e)
 					{

@@ -28,7 +28,7 @@ namespace P2Pc.net {
         private Thread FThisThread;
         private CNode FFatherNode;
         private RNGCryptoServiceProvider FRNGcsp;
-        private ASCIIEncoding FAasciiEnc;
+        private ASCIIEncoding FAsciiEnc;
         private DLinkChangedEventHandler FStateChanged;
         #endregion
 
@@ -64,7 +64,7 @@ namespace P2Pc.net {
         public CLink(Socket ps,CNode pFather) {
             FFatherNode = pFather;
             FRNGcsp = new RNGCryptoServiceProvider();
-            FAasciiEnc = new ASCIIEncoding();
+            FAsciiEnc = new ASCIIEncoding();
             FSocket = ps;
             FConnectedSince = DateTime.Now;
             FRemoteEndPoint = (IPEndPoint) ps.RemoteEndPoint;
@@ -80,7 +80,7 @@ namespace P2Pc.net {
         /// </summary>
         /// <param name="pEP">the IPEndPoint of the destination</param>
         public CLink(IPEndPoint pEP,CNode pFather) {
-            FAasciiEnc = new ASCIIEncoding();
+            FAsciiEnc = new ASCIIEncoding();
             FRNGcsp = new RNGCryptoServiceProvider();
             FFatherNode = pFather;
             FRemoteEndPoint = pEP;
@@ -163,7 +163,7 @@ namespace P2Pc.net {
             }
 
             try {
-                FiSx += FSocket.Send(FAasciiEnc.GetBytes(bytes.Length.ToString()));
+                FiSx += FSocket.Send(FAsciiEnc.GetBytes(bytes.Length.ToString()));
                 Logger.Log("Link:" + FRemoteEndPoint, 4, "Sent size:"+bytes.Length);
                 FiSx += FSocket.Send(new byte[2]{13,10});
                 FiSx += FSocket.Send(bytes);
@@ -217,7 +217,7 @@ namespace P2Pc.net {
                         FiRx++;
                         if(data[byteCnt] == 10) { // got 13 -> 10
                             try {
-                                rdCtr = Int32.Parse(FAasciiEnc.GetString(data, 0, byteCnt - 1));
+                                rdCtr = Int32.Parse(FAsciiEnc.GetString(data, 0, byteCnt - 1));
                             } catch(Exception ex) { Logger.Log("Link:"+FRemoteEndPoint, 3, "Error ASCII-parsing Received size", ex); }
                             Logger.Log("Link:"+FRemoteEndPoint,4,"Received size:"+rdCtr);
                             if(rdCtr > FMaxMsgSize)
