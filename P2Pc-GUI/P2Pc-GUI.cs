@@ -204,7 +204,7 @@ namespace P2Pc
 			switch (e.changedNetInfo) {
 				// update of the channel combo
 				case NetInfoEventType.channel:
-					Console.WriteLine ("Channel change Event!" + (IChannel) sender);
+					Console.WriteLine ("Channel change Event!" + sender);
                     if (sender != null) update_channelcombo((IChannel)sender);
 					break;
 
@@ -412,8 +412,8 @@ namespace P2Pc
 		/// <param name="e"></param>
 		public void show_preferences (Object obj, EventArgs e)
 		{
-			ClPreferencesDialog oPDia = new ClPreferencesDialog(main_window, CConMan.PLocalNickName, CConMan.PLocalListenPort,
-			                                                  mstrPeersFile, this);
+			new ClPreferencesDialog(main_window, CConMan.PLocalNickName, CConMan.PLocalListenPort,
+			                        mstrPeersFile, this);
 		}
 
 		/// <summary>
@@ -427,7 +427,7 @@ namespace P2Pc
 				ClMsgDias.Warn("Can't create channel.\nSet yourself a Nick first\n(using Preferences Menu)",
 				               main_window);
 			} else {
-				ClCreateChanDialog ger=new 	ClCreateChanDialog (main_window, this);
+				new ClCreateChanDialog (main_window, this);
 			}
 		}
 
@@ -476,7 +476,7 @@ namespace P2Pc
 		/// <param name="e"></param>
 		public void changetopic_dia (Object obj, EventArgs e)
 		{
-			ClChangeTopicDialog ctd = new ClChangeTopicDialog (main_window, this, 
+			new ClChangeTopicDialog (main_window, this, 
 				moActualChannel.Channel, moActualChannel.Channel.PTopic);
 		}
 
@@ -513,7 +513,7 @@ namespace P2Pc
 				ClMsgDias.Info("All users may enter this channel:\nit's not closed!",
 				               main_window);
 			} else {
-				ClAcceptDialog ad = new ClAcceptDialog (main_window, this, moActualChannel.Channel.PName);
+				new ClAcceptDialog (main_window, this, moActualChannel.Channel.PName);
 			}
 		}
 		
@@ -540,7 +540,7 @@ namespace P2Pc
 		/// <param name="e"></param>
 		public void show_logwindow (Object obj, EventArgs e)
 		{
-			ClLogDialog ld = new ClLogDialog (main_window);
+			new ClLogDialog (main_window);
 		}
 
 		/// <summary>
@@ -655,7 +655,7 @@ namespace P2Pc
 		/// <param name="e"></param>
 		public void show_about (Object obj, EventArgs e)
 		{
-			ClAboutDialog ABOUT = new ClAboutDialog (main_window);
+			new ClAboutDialog (main_window);
 		}
 
 		/// <summary>

@@ -40,7 +40,7 @@ namespace P2Pc.gui
 			if( P2Pc_GUI.mbGdkLockThread ) 
 				throw new SynchronizationLockException("Gdk: Already entered!");
 			
-			if( Thread.CurrentThread.Name != "Th30ne4nd0nlyMA1NTHR34D" )
+			if( Thread.CurrentThread.Name != P2Pc_GUI.mstrMainThreadName )
 			{
 				// guard this
 				P2Pc_GUI.mbGdkLockThread = true;

@@ -114,7 +114,7 @@ namespace P2Pc.gui
 			{
 				// retrieve the node from known nodes
 				INode oNode = (INode) CConMan.PKnownNodes[ strName ];
-				ClNodeInfoDialog oNIDialog = new ClNodeInfoDialog( preferences_dialog, oNode, moPL, new DPeerListUpdateMethod( update_peers ) );
+				new ClNodeInfoDialog( preferences_dialog, oNode, moPL, new DPeerListUpdateMethod( update_peers ) );
 			}
 		}
 		
@@ -126,7 +126,7 @@ namespace P2Pc.gui
 		/// </summary>
 		public void add_peer( object sender, EventArgs e )
 		{
-			ClAddNodeDialog oAddNodeDialog = new ClAddNodeDialog( preferences_dialog, moPL, new DPeerListUpdateMethod( update_peers ) ); 
+			new ClAddNodeDialog( preferences_dialog, moPL, new DPeerListUpdateMethod( update_peers ) ); 
 		}
 			
         /// <summary>

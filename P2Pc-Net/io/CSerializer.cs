@@ -457,12 +457,10 @@ namespace P2Pc.io {
             return x509;
          }
 
-         System.Text.UTF8Encoding utf8 =  new System.Text.UTF8Encoding();
-
          Logger.Log( "X509Parser", Logger.SUPERFINE, "trying to create x509Cert from string");
          String lMaybeBase64 = null;
          try {
-            lMaybeBase64 = utf8.GetString( pData);
+            lMaybeBase64 = FUtf8Enc.GetString( pData);
          } catch( Exception) {
             lMaybeBase64 = null;
          }
