@@ -457,6 +457,8 @@ namespace P2Pc.GUI.Tests
 			Assert.Contains("a line for the log window", OnGui(() => ((TextView)Find("log_dialog", "logtextview")).Buffer.Text));
 			Act(() => ((SpinButton)Find("log_dialog", "spinbutton1")).Value = 1);
 			Click("log_dialog", "close_logdialog_button");
+			// the closed window's handler would take the Gdk lock for every later line, on every thread
+			Logger.PLogger = null;
 
 			Menu("show_about");
 			Assert.Equal(240, OnGui(() => FindType<Gtk.Image>(Find("about_dialog", "vboxAbout")).Pixbuf.Width));
