@@ -196,33 +196,35 @@ namespace P2Pc
 				throw new SynchronizationLockException("Gdk: Already entered!");
 			}
 			
-			if (Thread.CurrentThread.Name != mstrMainThreadName) {
-				mbGdkLockThread = true;
-				Gdk.Threads.Enter();
-			}
+			try {
+				if (Thread.CurrentThread.Name != mstrMainThreadName) {
+					mbGdkLockThread = true;
+					Gdk.Threads.Enter();
+				}
 			
-			switch (e.changedNetInfo) {
-				// update of the channel combo
-				case NetInfoEventType.channel:
-					Console.WriteLine ("Channel change Event!" + sender);
-                    if (sender != null) update_channelcombo((IChannel)sender);
-					break;
+				switch (e.changedNetInfo) {
+					// update of the channel combo
+					case NetInfoEventType.channel:
+						Console.WriteLine ("Channel change Event!" + sender);
+                        if (sender != null) update_channelcombo((IChannel)sender);
+						break;
 
-				case NetInfoEventType.user:
-					break;
-				case NetInfoEventType.node:
-					break;
-				case NetInfoEventType.generic:
-					break;
+					case NetInfoEventType.user:
+						break;
+					case NetInfoEventType.node:
+						break;
+					case NetInfoEventType.generic:
+						break;
 				
-				default:
-					Console.WriteLine ("Unknown net change Event!");
-					break;
-			}
-			
-			if (mbGdkLockThread) {
-				Gdk.Threads.Leave();
-				mbGdkLockThread = false;
+					default:
+						Console.WriteLine ("Unknown net change Event!");
+						break;
+				}
+			} finally {
+				if (mbGdkLockThread) {
+					Gdk.Threads.Leave();
+					mbGdkLockThread = false;
+				}
 			}
 		}
 

@@ -89,14 +89,13 @@ namespace P2Pc.gui {
 				throw new SynchronizationLockException("Gdk: Already entered!");
 			}
 			
-			if (System.Threading.Thread.CurrentThread.Name 
-			    != P2Pc_GUI.mstrMainThreadName) {
-				P2Pc_GUI.mbGdkLockThread = true;
-				Gdk.Threads.Enter();
-			}
-			
-			
 			try {
+				if (System.Threading.Thread.CurrentThread.Name 
+				    != P2Pc_GUI.mstrMainThreadName) {
+					P2Pc_GUI.mbGdkLockThread = true;
+					Gdk.Threads.Enter();
+				}
+				
 				String strUser = "*Anonym*@nowhere";
 				if (e.affectedUser != null) strUser = e.affectedUser.PNick;
 			

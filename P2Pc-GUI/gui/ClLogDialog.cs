@@ -40,32 +40,34 @@ namespace P2Pc.gui
 			if( P2Pc_GUI.mbGdkLockThread ) 
 				throw new SynchronizationLockException("Gdk: Already entered!");
 			
-			if( Thread.CurrentThread.Name != P2Pc_GUI.mstrMainThreadName )
-			{
-				// guard this
-				P2Pc_GUI.mbGdkLockThread = true;
-				Threads.Enter();
-			}
+			try {
+				if( Thread.CurrentThread.Name != P2Pc_GUI.mstrMainThreadName )
+				{
+					// guard this
+					P2Pc_GUI.mbGdkLockThread = true;
+					Threads.Enter();
+				}
 		
 			
-			// do the logging here...
-			logtextview.Buffer.Text += strMsg;
+				// do the logging here...
+				logtextview.Buffer.Text += strMsg;
 			
-			// !!!
-			// invoke mouse-scrolling down!
-			swtextview.Vadjustment.Value = swtextview.Vadjustment.Upper;
-			// another way:
-			logtextview.ScrollToIter( logtextview.Buffer.EndIter, 0, true, 0, 0 );
+				// !!!
+				// invoke mouse-scrolling down!
+				swtextview.Vadjustment.Value = swtextview.Vadjustment.Upper;
+				// another way:
+				logtextview.ScrollToIter( logtextview.Buffer.EndIter, 0, true, 0, 0 );
 													
-			// !!! 2nd invoke (needed to unlock mouse-scrolling)
-			swtextview.Vadjustment.Value = swtextview.Vadjustment.Upper;
-			swtextview.ShowAll();
-			
-			// if we've possessed it --> free it
-			if( P2Pc_GUI.mbGdkLockThread ){ 
-				Threads.Leave();
-				// free marker
-				P2Pc_GUI.mbGdkLockThread = false;
+				// !!! 2nd invoke (needed to unlock mouse-scrolling)
+				swtextview.Vadjustment.Value = swtextview.Vadjustment.Upper;
+				swtextview.ShowAll();
+			} finally {
+				// if we've possessed it --> free it
+				if( P2Pc_GUI.mbGdkLockThread ){ 
+					Threads.Leave();
+					// free marker
+					P2Pc_GUI.mbGdkLockThread = false;
+				}
 			}
 		}
 

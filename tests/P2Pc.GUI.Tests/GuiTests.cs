@@ -343,6 +343,39 @@ namespace P2Pc.GUI.Tests
 		}
 
 		[Fact]
+		public void DisconnectWhileALinkWaitsForTheGuiThenConnectAgain()
+		{
+			Node peer = Linked();
+			string name = "127.0.0.1:" + peer.Port;
+			File.WriteAllText("again.xml", "<peers-info xmlns=\"http://www.peers.example/peers-info\"><peer><Address>" + name + "</Address><Metric>5</Metric></peer></peers-info>");
+			F.Gui.setNodesFile("again.xml");
+			OnGui(() => {
+				// the Gdk lock held as during a click's handler: the link's thread waits for it in the channel's handler
+				Gdk.Threads.Enter();
+				try {
+					int known = CKnownMsgs.PCount;
+					peer.Say("msg while the GUI is busy");
+					for (int i = 0; i < 100 && CKnownMsgs.PCount == known; i++) Thread.Sleep(100);
+					Thread.Sleep(500);
+					((MenuItem)Find("main_window", "disconnect_peers_item")).Activate();
+				} finally {
+					Gdk.Threads.Leave();
+				}
+				return 0;
+			});
+			Thread.Sleep(1000);
+			Assert.False(((CNode)CConMan.PKnownNodes[name]).PbLinked);
+
+			Menu("connect_peers");
+			peer.Expect("Got connection");
+			Thread.Sleep(1000);
+			peer.Say("msg linked again");
+			Thread.Sleep(1500);
+			Select("Default");
+			Assert.Contains("linked again", TabText);
+		}
+
+		[Fact]
 		public void ChannelsCreateJoinSelectCloseAndAlreadyMember()
 		{
 			Linked();
