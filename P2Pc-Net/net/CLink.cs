@@ -134,7 +134,6 @@ namespace P2Pc.net {
         /// signs and serializes a chatmessage and sends along the socket
         /// </summary>
         /// <param name="pcm">chatmessage to send</param>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
         public void sendCM(chatmessage pcm, bool pSign, bool pMID) {
             String mID = "";
             if (pcm.Item is ANamedMessage && ((ANamedMessage)pcm.Item).messageid != null)
@@ -163,10 +162,12 @@ namespace P2Pc.net {
             }
 
             try {
-                FiSx += FSocket.Send(FAsciiEnc.GetBytes(bytes.Length.ToString()));
+                lock (this) { // one message at a time; no log line under the lock: the GUI's log handler waits for the GUI, which may be closing this link
+                    FiSx += FSocket.Send(FAsciiEnc.GetBytes(bytes.Length.ToString()));
+                    FiSx += FSocket.Send(new byte[2]{13,10});
+                    FiSx += FSocket.Send(bytes);
+                }
                 Logger.Log("Link:" + FRemoteEndPoint, 4, "Sent size:"+bytes.Length);
-                FiSx += FSocket.Send(new byte[2]{13,10});
-                FiSx += FSocket.Send(bytes);
                 Logger.Log("Link:" + FRemoteEndPoint, 4 , "sent CM",pcm);
                 CKnownMsgs.AddMID(mID);
             } catch (SocketException ex) {

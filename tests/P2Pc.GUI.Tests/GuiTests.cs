@@ -343,31 +343,39 @@ namespace P2Pc.GUI.Tests
 		}
 
 		[Fact]
-		public void DisconnectWhileALinkWaitsForTheGuiThenConnectAgain()
+		public void DisconnectWhileThreadsWaitForTheGuiThenConnectAgain()
 		{
 			Node peer = Linked();
 			string name = "127.0.0.1:" + peer.Port;
 			File.WriteAllText("again.xml", "<peers-info xmlns=\"http://www.peers.example/peers-info\"><peer><Address>" + name + "</Address><Metric>5</Metric></peer></peers-info>");
 			F.Gui.setNodesFile("again.xml");
-			OnGui(() => {
-				// the Gdk lock held as during a click's handler: the link's thread waits for it in the channel's handler
-				Gdk.Threads.Enter();
-				try {
-					int known = CKnownMsgs.PCount;
-					peer.Say("msg while the GUI is busy");
-					for (int i = 0; i < 100 && CKnownMsgs.PCount == known; i++) Thread.Sleep(100);
-					Thread.Sleep(500);
-					((MenuItem)Find("main_window", "disconnect_peers_item")).Activate();
-				} finally {
-					Gdk.Threads.Leave();
-				}
-				return 0;
-			});
-			Thread.Sleep(1000);
-			Assert.False(((CNode)CConMan.PKnownNodes[name]).PbLinked);
-
+			Menu("show_logwindow");
+			Logger.PLevel = 5;
+			try {
+				OnGui(() => {
+					// the Gdk lock held as during a click's handler: threads wait for it in the log window's handler,
+					// the link's own thread on a line it reads, and a thread flooding a text on a line it sends
+					Gdk.Threads.Enter();
+					try {
+						new Thread(() => ((IChannel)CConMan.PKnownChannels[""]).sendMessage("sent while the GUI is busy")) { IsBackground = true }.Start();
+						peer.Say("msg while the GUI is busy");
+						Thread.Sleep(1500);
+						((MenuItem)Find("main_window", "disconnect_peers_item")).Activate();
+					} finally {
+						Gdk.Threads.Leave();
+					}
+					return 0;
+				});
+			} finally {
+				// the log window's handler off first: it would wait for a GUI that no longer answers
+				Logger.PLogger = null;
+				Logger.PLevel = 1;
+				Click("log_dialog", "close_logdialog_button");
+			}
+			peer.Expect("closed!");
+			// the flooding thread's send fails on the closed link, and the library links the lost nodes again
+			Thread.Sleep(1500);
 			Menu("connect_peers");
-			peer.Expect("Got connection");
 			Thread.Sleep(1000);
 			peer.Say("msg linked again");
 			Thread.Sleep(1500);
