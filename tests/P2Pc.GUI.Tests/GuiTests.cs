@@ -198,6 +198,12 @@ namespace P2Pc.GUI.Tests
 			Assert.Equal(channel, CurrentTab);
 		}
 
+		/// <summary>writes a peers file that lists the one node at address</summary>
+		static void WritePeers(string file, string address)
+		{
+			File.WriteAllText(file, "<peers-info xmlns=\"http://www.peers.example/peers-info\"><peer><Address>" + address + "</Address><Metric>5</Metric></peer></peers-info>");
+		}
+
 		/// <summary>the local nick set through the preferences, and the peer node linked through the add node dialog</summary>
 		Node Linked()
 		{
@@ -301,7 +307,7 @@ namespace P2Pc.GUI.Tests
 			Linked();
 			using (Node other = new Node(null)) {
 				string name = "127.0.0.1:" + other.Port;
-				File.WriteAllText("seeds.xml", "<peers-info xmlns=\"http://www.peers.example/peers-info\"><peer><Address>" + name + "</Address><Metric>5</Metric></peer></peers-info>");
+				WritePeers("seeds.xml", name);
 				Menu("disconnect_peers");
 				Thread.Sleep(1500);
 				foreach (CNode n in CConMan.PKnownNodes.Values)
@@ -331,7 +337,7 @@ namespace P2Pc.GUI.Tests
 				}
 				other.Expect("over the link 5");
 				using (Node third = new Node(null)) {
-					File.WriteAllText("seeds.xml", File.ReadAllText("seeds.xml").Replace(name, "127.0.0.1:" + third.Port));
+					WritePeers("seeds.xml", "127.0.0.1:" + third.Port);
 					Menu("connect_peers");
 					third.Expect("Got connection");
 				}
@@ -346,8 +352,7 @@ namespace P2Pc.GUI.Tests
 		public void DisconnectWhileThreadsWaitForTheGuiThenConnectAgain()
 		{
 			Node peer = Linked();
-			string name = "127.0.0.1:" + peer.Port;
-			File.WriteAllText("again.xml", "<peers-info xmlns=\"http://www.peers.example/peers-info\"><peer><Address>" + name + "</Address><Metric>5</Metric></peer></peers-info>");
+			WritePeers("again.xml", "127.0.0.1:" + peer.Port);
 			F.Gui.setNodesFile("again.xml");
 			Menu("show_logwindow");
 			Logger.PLevel = 5;
